@@ -270,6 +270,9 @@ namespace SOLNOTEC.Device.Qolsys
             // The probe state is local to this call and is shared with the local functions below
             // through closure capture.
             StringBuilder probeBuffer = new StringBuilder();
+            // The probe reads its own stream, so it decodes with a decoder of its own; the link's
+            // decoder may hold part of a character of the link's stream.
+            System.Text.Decoder utf8 = Encoding.UTF8.GetDecoder();
             bool responded = false;
             ManualResetEvent done = new ManualResetEvent(false);
 
@@ -460,14 +463,14 @@ namespace SOLNOTEC.Device.Qolsys
             return false;
         }
 
-        internal void TxQolsys(QolsysPartition partition, string arming, string code, int? delay, bool bypass)
+        internal void sendSecurityPayload(QolsysPartition partition, string arming, string code, int? delay = null, bool forceBypass = false)
         {
-            if (onConsole != null) onConsole(string.Format("SOLNOTECQolsys.TxQolsys(partitionId:{0},arming:{1},delay:{2},bypass:{3})", partition.PartitionId, arming, delay, bypass));
+            if (onConsole != null) onConsole(string.Format("SOLNOTECQolsys.TxQolsys(partitionId:{0},arming:{1},delay:{2},bypass:{3})", partition.PartitionId, arming, delay, forceBypass));
             // Called by partitions; the send result is not passed back to the caller.
-            TxQolsys(QolsysMessage.arming(token, partition.PartitionId, arming, code, delay, bypass));
+            TxQolsys(QolsysMessage.arming(token, partition.PartitionId, arming, code, delay, forceBypass));
         }
 
-        internal void TxQolsys(QolsysPartition partition, string type)
+        internal void sendTrigger(QolsysPartition partition, string type)
         {
             if (onConsole != null) onConsole(string.Format("SOLNOTECQolsys.TxQolsys(partitionId:{0},type:{1})", partition.PartitionId, type));
             TxQolsys(QolsysMessage.alarm(token, partition.PartitionId, type));
@@ -533,17 +536,17 @@ namespace SOLNOTEC.Device.Qolsys
                                 QolsysPartition partition = FindPartition(root);
                                 // The partition receives the status flag, which is false when the
                                 // value is missing or not the text "true".
-                                if (partition != null) partition.DispatchAlarm(QolsysMessage.flag(root, "status"));
+                                if (partition != null) partition.onSimplTrigger(QolsysMessage.flag(root, "status"));
                                 break;
                         }
                         break;
                     case "PartitionUpdate":
                         // UpdateDevice raises onUpdate only when the partition reports that
                         // something changed.
-                        UpdateDevice(FindPartition(root), partition => partition.UpdateArming(root));
+                        UpdateDevice(FindPartition(root), partition => partition.processStatus(QolsysMessage.text(root, "status"), QolsysMessage.number(root, "delay")));
                         break;
                     case "alarm":
-                        UpdateDevice(FindPartition(root), partition => partition.UpdateAlarm(root));
+                        UpdateDevice(FindPartition(root), partition => partition.processTrigger(QolsysMessage.text(root, "type")));
                         break;
                     case "Error":
                         QolsysPartition errPartition = FindPartition(root);
@@ -610,7 +613,7 @@ namespace SOLNOTEC.Device.Qolsys
                 }
                 // Dictionary access is locked, while the partition's own methods run outside the
                 // lock.
-                partition.SyncStatus(p);
+                partition.processDetail(p);
                 partition.setAvailable(true);
                 if (isNewPartition)
                 {
@@ -625,7 +628,7 @@ namespace SOLNOTEC.Device.Qolsys
                 if (p["sensorList"] is JArray sensors)
                     foreach (JObject z in sensors.OfType<JObject>())
                         OnPartitionAddUpdateSensor(z, partition);  // build zones from partition report
-                partition.PublishStatus(GetZonesForPartition(partition.PartitionId));
+                partition.processZones(GetZonesForPartition(partition.PartitionId));
                 // A second update follows the zone pass so the host sees partition status
                 // recomputed from its zones; a partition is therefore reported twice in each
                 // summary.
@@ -663,7 +666,7 @@ namespace SOLNOTEC.Device.Qolsys
                 }
             }
             // partition may be null, and then a null partition id is passed.
-            zone.SyncStatus(z, partition?.PartitionId);
+            zone.processDetail(z, partition?.PartitionId);
             // Availability follows the link state rather than being forced true, because info
             // events also reach this method.
             zone.setAvailable(online);
@@ -693,7 +696,7 @@ namespace SOLNOTEC.Device.Qolsys
                 {
                     if (!zoneId.HasValue || !zoneDict.TryGetValue(zoneId.Value, out zone)) return;
                 }
-                if (zone.setStatus(QolsysMessage.text(i, "status")))
+                if (zone.processStatus(QolsysMessage.text(i, "status")))
                 {
                     if (onUpdate != null) onUpdate(zone);
                 }
@@ -714,7 +717,7 @@ namespace SOLNOTEC.Device.Qolsys
             // The zone is still created when its partition is unknown, but no partition status is
             // published.
             if (partition == null) return;
-            partition.PublishStatus(GetZonesForPartition(partitionId));
+            partition.processZones(GetZonesForPartition(partitionId));
             if (onUpdate != null) onUpdate(partition);
         }
 
@@ -727,8 +730,8 @@ namespace SOLNOTEC.Device.Qolsys
                 // Zones with no partition id, or whose partition is not known, are skipped.
                 if (!zone.PartitionId.HasValue || !partitionDict.TryGetValue(zone.PartitionId.Value, out partition)) return;
             }
-            // onUpdate is raised only when PublishStatus returns true.
-            if (partition.PublishStatus(zone) && onUpdate != null) onUpdate(partition);
+            // onUpdate is raised only when processZone returns true.
+            if (partition.processZone(zone) && onUpdate != null) onUpdate(partition);
         }
 
         private List<QolsysZone> GetZonesForPartition(int partitionId)

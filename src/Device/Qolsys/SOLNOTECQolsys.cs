@@ -317,6 +317,8 @@ namespace SOLNOTEC.Device.Qolsys
                         catch (JsonReaderException) { }
                     }
                 }
+                // A chunk read after checkLogin has returned finds done disposed and is dropped.
+                catch (ObjectDisposedException) { }
                 catch (Exception ex) { if (onException != null) onException("SOLNOTECQolsys.checkLogin()", ex); }
             }
 
@@ -364,10 +366,11 @@ namespace SOLNOTEC.Device.Qolsys
             }
             finally
             {
-                // Runs on every exit path, including the early null return, so the probe socket is
-                // always released.
+                // Runs on every exit path, including the early null return, so the probe socket and
+                // the wait handle are always released.
                 probe.UnLink();
                 probe.Dispose();
+                done.Dispose();
             }
         }
 

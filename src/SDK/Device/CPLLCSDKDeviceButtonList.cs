@@ -27,13 +27,13 @@ namespace SOLNOTEC.SDK.Device
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            return new CPLLCSDKExtensionUIButtonList(hrb(), hrc().coverType, 0, item, number);
+            return new CPLLCSDKExtensionUIButtonList(owner(), device().coverType, 0, item, number);
         }
 
         /// <summary>
-        /// The device, for its name.
+        /// The device, for its name and the cover its list is drawn with.
         /// </summary>
-        protected SOLNOTECListButtonsDevice crt()
+        protected SOLNOTECListButtonsDevice device()
         {
             return _device;
         }
@@ -41,17 +41,9 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// The owner that shows the list.
         /// </summary>
-        protected ICPLLCOwner hrb()
+        protected ICPLLCOwner owner()
         {
             return _owner;
-        }
-
-        /// <summary>
-        /// The device, for the cover its list is drawn with.
-        /// </summary>
-        protected SOLNOTECListButtonsDevice hrc()
-        {
-            return _device;
         }
     }
 }

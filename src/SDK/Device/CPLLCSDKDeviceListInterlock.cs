@@ -14,8 +14,8 @@ namespace SOLNOTEC.SDK.Device
 
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke(string.Format(ap.ps(-1027773511), crt().Name, item, number));
-            return new CPLLCSDKExtensionUIListInterlock(hrb(), hrc().coverType, 100, item, number);
+            onConsole?.Invoke(string.Format(ap.ps(-1027773511), device().Name, item, number));
+            return new CPLLCSDKExtensionUIListInterlock(owner(), device().coverType, 100, item, number);
         }
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace SOLNOTEC.SDK.Device
 
         public void setMode(string mode)
         {
-            onConsole?.Invoke(ap.ps(-1027773874) + crt().Name + ap.ps(-1027738529) + mode);
+            onConsole?.Invoke(ap.ps(-1027773874) + device().Name + ap.ps(-1027738529) + mode);
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
     }

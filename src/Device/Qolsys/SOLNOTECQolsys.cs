@@ -60,7 +60,7 @@ namespace SOLNOTEC.Device.Qolsys
         /// Decouples the socket callback from JSON handling: OnTcpRx enqueues complete lines and
         /// OnQueueMessage consumes them in order.
         /// </summary>
-        private readonly PCQueue<string> rxQueue = new PCQueue<string>("queueName", System.Threading.ThreadPriority.Normal, 1000);
+        private readonly PCQueue<string> rxQueue = new PCQueue<string>("queueName", ThreadPriority.Normal, 1000);
         /// <summary>
         /// The partitionDict lock also guards zoneDict, availabilityTimer, availabilityGeneration
         /// and bootComplete.
@@ -72,7 +72,7 @@ namespace SOLNOTEC.Device.Qolsys
         /// A stateful decoder, so a multi-byte character split across two chunks still decodes
         /// correctly; it is reset on every connect.
         /// </summary>
-        private readonly System.Text.Decoder utf8 = Encoding.UTF8.GetDecoder();
+        private readonly Decoder utf8 = Encoding.UTF8.GetDecoder();
 
         private SOLNOTECTimer availabilityTimer;
         /// <summary>
@@ -98,11 +98,9 @@ namespace SOLNOTEC.Device.Qolsys
 
         public SOLNOTECQolsys()
         {
-            // FireException is overloaded, and the delegate type of each hook selects which
-            // overload is bound.
             this.tcpClient.onException = FireException;
-            this.tcpClient.onInvalidAddress = FireException;
-            this.tcpClient.onTlsFailed = FireTlsException;
+            this.tcpClient.onInvalidAddress = OnTcpFailure;
+            this.tcpClient.onTlsFailed = OnTcpTlsFailure;
             this.tcpClient.onConnected = OnTcpConnected;
             this.tcpClient.onDisconnected = OnTcpDisconnected;
             this.tcpClient.onHeartbeat = OnTcpHeartbeat;
@@ -272,7 +270,7 @@ namespace SOLNOTEC.Device.Qolsys
             StringBuilder probeBuffer = new StringBuilder();
             // The probe reads its own stream, so it decodes with a decoder of its own; the link's
             // decoder may hold part of a character of the link's stream.
-            System.Text.Decoder utf8 = Encoding.UTF8.GetDecoder();
+            Decoder utf8 = Encoding.UTF8.GetDecoder();
             bool responded = false;
             ManualResetEvent done = new ManualResetEvent(false);
 
@@ -357,7 +355,7 @@ namespace SOLNOTEC.Device.Qolsys
                 if (finished) return true;
                 // Summary seen gives true; bytes received but no summary gives false; silence
                 // gives null.
-                return responded ? (bool?)false : null;
+                return responded ? false : null;
             }
             catch (Exception ex)
             {
@@ -752,12 +750,10 @@ namespace SOLNOTEC.Device.Qolsys
             // A message without a partitionId resolves to partition 0 when one exists.
             int partitionId = QolsysMessage.number(o, "partitionId") ?? 0;
 
-            QolsysPartition found;
             lock (partitionDict)
             {
-                found = partitionDict.TryGetValue(partitionId, out QolsysPartition p) ? p : null;
+                return partitionDict.TryGetValue(partitionId, out QolsysPartition p) ? p : null;
             }
-            return found;
         }
 
         private void UpdateDevice(QolsysPartition p, Func<QolsysPartition, bool> apply)
@@ -775,7 +771,7 @@ namespace SOLNOTEC.Device.Qolsys
         /// <summary>
         /// Connect failure (host unreachable/unresolvable): log and tell the driver/UI.
         /// </summary>
-        private void FireException(Exception ex)
+        private void OnTcpFailure(Exception ex)
         {
             if (onConsole != null) onConsole("SOLNOTECQolsys.OnTcpFailure() => " + ex.Message);
             if (onInvalidIP != null) onInvalidIP();
@@ -784,7 +780,7 @@ namespace SOLNOTEC.Device.Qolsys
         /// <summary>
         /// TLS handshake/certificate failure: only log; do not surface as an invalid address to the UI.
         /// </summary>
-        private void FireTlsException(Exception ex)
+        private void OnTcpTlsFailure(Exception ex)
         {
             if (onConsole != null) onConsole("SOLNOTECQolsys.OnTcpTlsFailure() => " + ex.Message);
         }

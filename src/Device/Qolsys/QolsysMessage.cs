@@ -20,10 +20,10 @@ namespace SOLNOTEC.Device.Qolsys
     public static class QolsysMessage
     {
         /// <summary>Builds the common request wrapper (action, token, namespace, timeout, requestId).</summary>
-        private static JObject buf(string e, string token)
+        private static JObject request(string action, string token)
         {
             var o = new JObject();
-            o.Add("action", e);
+            o.Add("action", action);
             // A null token is sent as an empty string; the other wrapper fields are fixed for
             // every request.
             o.Add("token", token ?? string.Empty);
@@ -38,7 +38,7 @@ namespace SOLNOTEC.Device.Qolsys
         /// </summary>
         public static string summary(string token)
         {
-            var o = buf("presentToken", token);
+            var o = request("presentToken", token);
             o["type"] = "summary";
             // Formatting.None keeps the whole request on one line, which the newline framing
             // needs.
@@ -47,7 +47,7 @@ namespace SOLNOTEC.Device.Qolsys
         /// <summary>Arm/disarm/in-door request for a single partition.</summary>
         public static string arming(string token, int partition, string arming, string code, int? delay, bool bypass)
         {
-            var o = buf("PartitionUpdate", token);
+            var o = request("PartitionUpdate", token);
             o["event"] = arming;
             o["partitionId"] = partition;
             // usercode is sent only when it is non-empty, delay only when it has a value, and
@@ -60,7 +60,7 @@ namespace SOLNOTEC.Device.Qolsys
         /// <summary>Alarm trigger request (panic/medical/fire/police/etc.) for a single partition.</summary>
         public static string alarm(string token, int partition, string type)
         {
-            var o = buf("alarm", token);
+            var o = request("alarm", token);
             o["type"] = type;
             o["partitionId"] = partition;
             return o.ToString(Formatting.None);
@@ -79,7 +79,7 @@ namespace SOLNOTEC.Device.Qolsys
         public static int? number(JObject o, string key)
         {
             // For example, "12" gives 12, while an empty value, "abc" or "1.5" gives null.
-            return int.TryParse(text(o, key), out int v) ? (int?)v : null;
+            return int.TryParse(text(o, key), out int v) ? v : null;
         }
         
         /// <summary>True-style flag property (case-insensitive "true").</summary>

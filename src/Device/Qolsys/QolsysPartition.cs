@@ -65,7 +65,7 @@ public class QolsysPartition : SOLNOTECSecuritySystemDevice {
         this.ID = $"Qolsys.Partition.{id}";
         this.Name = QolsysPartition.resolveName(id, name);
         this.Address = owner.Address;
-        this.Manufacturer = "Qolsys";
+        this.Manufacturer = SOLNOTECQolsys.cManufacturer;
         this.Model = "IQ Panel 4";
 
         this.hasPolling = false;
@@ -114,8 +114,6 @@ public class QolsysPartition : SOLNOTECSecuritySystemDevice {
 
         this.isInitialized = true;
 
-        return;
-
     }
 
     /// <summary>
@@ -149,11 +147,10 @@ public class QolsysPartition : SOLNOTECSecuritySystemDevice {
 
         ref var cSecuritySystem = ref this.Capabilities.securitySystem;
         // Fixed-width columns so partitions and zones line up when listed together on the console.
-        var text = $"{"Partition",-12} {this.ID} {this.Name,-20} " +
+        return $"{"Partition",-12} {this.ID} {this.Name,-20} " +
             $"{this.Status,-14} {cSecuritySystem.armingMode,-8} {"Exit=",-6}{cSecuritySystem.isExitDelayActive,-6} {"Entry=",-6}{cSecuritySystem.isEntryDelayActive,-6} " +
             $"{"Alarm=",-8}{cSecuritySystem.isAlarmActive,-6} {"Burg=",-6}{cSecuritySystem.isBurglarAlarmActive,-6} {"Fire=",-6}{cSecuritySystem.isFireAlarmActive,-6} {"Med=",-5}{cSecuritySystem.isMedicalAlarmActive,-6} " +
             $"{"Zones=",-7}{this._zoneDevices.Count,-10} {"Available=",-11}{this.isAvailable}";
-        return text;
 
     }
 
@@ -197,10 +194,10 @@ public class QolsysPartition : SOLNOTECSecuritySystemDevice {
 
     }
 
-    internal void onSimplTrigger(bool b) {
+    internal void onSimplTrigger(bool secureArm) {
 
-        this.onConsole?.Invoke($"QolsysPartition {this.ID} onSimplTrigger({b});");
-        this._isSecureArm = b;
+        this.onConsole?.Invoke($"QolsysPartition {this.ID} onSimplTrigger({secureArm});");
+        this._isSecureArm = secureArm;
 
     }
 
@@ -308,18 +305,18 @@ public class QolsysPartition : SOLNOTECSecuritySystemDevice {
 
         var trace = this.getTrace();
         ref var cSecuritySystem = ref this.Capabilities.securitySystem;
-        var Status = (Type ?? string.Empty).Trim().ToUpperInvariant();
+        var alarmType = (Type ?? string.Empty).Trim().ToUpperInvariant();
 
         // CANCEL clears every alarm type; any other value raises an alarm. FIRE and AUXILIARY
         // choose fire or medical, while POLICE or any unrecognized type counts as burglary.
         // Raising one type never clears another, so fire followed by police leaves both flags set.
-        if (Status == "CANCEL") this.clearAlarm();
+        if (alarmType == "CANCEL") this.clearAlarm();
         else {
             // An alarm ends any entry delay in progress.
             cSecuritySystem.isEntryDelayActive = false;
             cSecuritySystem.isAlarmActive = true;
-            if (Status == QolsysPartition.cFire) cSecuritySystem.isFireAlarmActive = true;
-            else if (Status == QolsysPartition.cAuxiliary) cSecuritySystem.isMedicalAlarmActive = true;
+            if (alarmType == QolsysPartition.cFire) cSecuritySystem.isFireAlarmActive = true;
+            else if (alarmType == QolsysPartition.cAuxiliary) cSecuritySystem.isMedicalAlarmActive = true;
             else cSecuritySystem.isBurglarAlarmActive = true;
         }
 
@@ -376,7 +373,7 @@ public class QolsysPartition : SOLNOTECSecuritySystemDevice {
 
             // Republishes the area's zone list sorted by zone id, so keys 10, 2 and 5 give zones
             // 2, 5 and 10.
-            this._areaDevice.Capabilities.securitySystemArea.zones = [.. this._zoneDevices.OrderBy(kv => kv.Key).Select(kv => (SOLNOTECBaseDevice)kv.Value)];
+            this._areaDevice.Capabilities.securitySystemArea.zones = [.. this._zoneDevices.OrderBy(kv => kv.Key).Select(kv => kv.Value)];
 
         }
 

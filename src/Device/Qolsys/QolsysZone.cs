@@ -44,7 +44,7 @@ public class QolsysZone : SOLNOTECSensorDevice {
         this.ID = $"Qolsys.Zone.{id}";
         this.Name = $"Zone {id}";
         this.Address = owner.Address;
-        this.Manufacturer = "Qolsys";
+        this.Manufacturer = SOLNOTECQolsys.cManufacturer;
         this.Model = kind.Label;
 
         // Read-only, without transitions or polling: state changes only through processDetail and
@@ -54,8 +54,6 @@ public class QolsysZone : SOLNOTECSensorDevice {
         this.hasPolling = false;
 
         this.isInitialized = true;
-
-        return;
 
     }
 
@@ -118,11 +116,10 @@ public class QolsysZone : SOLNOTECSensorDevice {
 
     public override string ToString() {
 
-        var text = $"{"Zone",-12} {this.ID} {this.Name,-20} " +
+        return $"{"Zone",-12} {this.ID} {this.Name,-20} " +
             $"{this.Kind.Label,-12} {this.PartitionId,-5} {this.Status,-14} " +
             $"{"Open=",-6}{this.isOpen,-6} {"Sense=",-7}{this.isOn,-6} {"Tampered=",-10}{this.isTampered,-6} {"Missing=",-9}{this.isMissing,-6} " +
             $"{"Available=",-11}{this.isAvailable}";
-        return text;
 
     }
 
@@ -170,12 +167,12 @@ public class QolsysZone : SOLNOTECSensorDevice {
         // both follow from isOpen anyway.
         var trace = $"{this.isOpen}/{this.isTampered}/{this.isMissing}";
 
-        var type = (Status ?? string.Empty).Trim().ToLowerInvariant();
+        var normalizedStatus = (Status ?? string.Empty).Trim().ToLowerInvariant();
         // The raw text is stored as given, untrimmed, while matching uses the trimmed lower-cased
         // copy; for example " Open " is stored as is and matches open.
         this._Status = Status ?? string.Empty;
 
-        switch (type) {
+        switch (normalizedStatus) {
 
             // Open and alarm set the open flag and clear missing, but keep any tamper.
             case "open":
